@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Text;
 using DorteNo.Device;
-using DorteNo.Agps;
 using System.Diagnostics;
 using DorteNo.Interface;
 using System.Threading;

@@ -8,7 +8,6 @@ using System.Net.NetworkInformation;
 using System.Threading;
 using DorteNo.Interface;
 using DorteNo.MessageProcessing;
-using DorteNo.Interface.MessageStream;
 using System.Security.Cryptography.X509Certificates;
 
 namespace DorteNo
