@@ -788,6 +788,7 @@ namespace DorteNo
             {
                 _SyncContext.Post((state) =>
                 {
+                    _environment.PostMessage(message, url);
                 }, null);
             }
         }

@@ -47,6 +47,7 @@ namespace DorteNo
 			NetworkChange.NetworkAvailabilityChanged += NetworkChange_NetworkAvailabilityChanged;
 
 			AutoUpdate.Sender = this;
+			AutoUpdate.SetLog (new TextLogger ());
 			autoUpdateTimer = new Timer (AutoUpdateTimerEvent);
 			// The first tick comes a full interval after start-up, not at once.
 			autoUpdateTimer.Change (autoUpdateTimerInterval, autoUpdateTimerInterval);
@@ -139,7 +140,7 @@ namespace DorteNo
 		{
 			DeviceConnectionManager man = null;
 			// Only HID devices with vendor ID 9357 are tracked; any product ID is accepted.
-			List<HidDevice> currList = HidSharp.DeviceList.Local.GetHidDevices (9357, 0).ToList ();
+			List<HidDevice> currList = HidSharp.DeviceList.Local.GetHidDevices (9357).ToList ();
 			
 			//Bypass startup glitch in the DeviceListChanged event firing on startup.
 			if (lastDeviceScan == null)
@@ -310,6 +311,8 @@ namespace DorteNo
 
 		public void PostMessage (string title, string message)
 		{
+			var notification = new NSUserNotification { Title = title, InformativeText = message };
+			NSUserNotificationCenter.DefaultUserNotificationCenter.DeliverNotification (notification);
 		}
 
 		public void UpdateProgressBar (object sender, bool isUpload, int bytesSent, int totalBytes, string displayMessage)
@@ -324,6 +327,7 @@ namespace DorteNo
 
 		public void NotifyVersionUpdate (object sender)
 		{
+			PostMessage (Settings.DeviceName, ((DeviceConnectionManager)sender).VersionInfo.ToString ());
 		}
 
 		/// <summary>
