@@ -146,11 +146,11 @@ namespace DorteNo
 				}
 			}
 
+			// Reset comes before BeginConnection, so an attempt that ends at once still wakes the
+			// wait below.
+			_ConnectionWaitEvent.Reset ();
 			BeginConnection ();
 
-			// Reset comes after BeginConnection, so if the attempt ends in between, the wake-up is
-			// lost and the wait runs to its timeout.
-			_ConnectionWaitEvent.Reset ();
 			// 2,000,000 ms is about 33 minutes.
 			if (!_ConnectionWaitEvent.WaitOne (2000000)) //Wait about 33 minutes
 			{

@@ -47,12 +47,11 @@ namespace DorteNo.Tests
             var manager = new DeviceConnectionManager(list.GetHidDevices().First().DevicePath, environment, null);
             manager.UsbConnect();
 
-            var accept = listener.AcceptTcpClientAsync();
-            Assert.True(accept.Wait(10000));
+            Assert.True(listener.Server.Poll(10000000, SelectMode.SelectRead));
             var server = new ServerStreamProcessor();
             var replies = new BlockingCollection<string>();
             server.SetProcessingFunctions((type, start, length, buffer) => replies.Add(string.Format("{0:X2}:{1}", type, BitConverter.ToString(buffer, start, length))), () => { }, ex => { });
-            server.StartReceiving(accept.Result.GetStream(), 1024, null);
+            server.StartReceiving(listener.AcceptTcpClient().GetStream(), 1024, null);
             try
             {
                 server.SendMessage(0x11, null);
