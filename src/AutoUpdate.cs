@@ -299,6 +299,11 @@ namespace DorteNo
 
         private static void PresentUpdate(UpdateInfoFile updateInfo)
         {
+            DownloadUrl = updateInfo.Filename;
+            if (Sender != null)
+            {
+                Sender.LaunchUpdateModal();
+            }
         }
 
         /// <summary>

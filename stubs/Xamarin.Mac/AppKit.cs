@@ -219,6 +219,9 @@ namespace AppKit
 		/// </summary>
 		public void PerformSegue (string identifier, NSObject sender)
 		{
+			// A controller made outside the storyboard finds its scene in the main storyboard.
+			Storyboard = Storyboard ?? Storyboard.Load (GetType ().Assembly);
+			Scene = Scene ?? Storyboard.SceneOf (GetType ());
 			var segue = Scene.Descendants ("segue").First (s => (string) s.Attribute ("identifier") == identifier);
 			Storyboard.PerformSegue (segue, this, sender);
 		}
@@ -261,8 +264,7 @@ namespace AppKit
 		public static void Main (string [] args)
 		{
 			loopThread = Thread.CurrentThread;
-			var file = NSBundle.MainBundle.InfoDictionary ["NSMainStoryboardFile"] + ".storyboard";
-			storyboard = new Storyboard (System.IO.Path.Combine (AppDomain.CurrentDomain.BaseDirectory, file), Assembly.GetCallingAssembly ());
+			storyboard = Storyboard.Load (Assembly.GetCallingAssembly ());
 			appDelegate = storyboard.CreateApplicationDelegate ();
 			appDelegate?.DidFinishLaunching (new NSNotification ());
 			storyboard.ShowInitialWindow ();
@@ -318,7 +320,7 @@ namespace AppKit
 						else if (command.Length > 0)
 							Print ("unknown command: {0}", command);
 					} catch (Exception ex) {
-						Print ("error: {0}", ex.Message);
+						Print ("error: {0}", (ex as TargetInvocationException)?.InnerException.Message ?? ex.Message);
 					}
 				});
 			}

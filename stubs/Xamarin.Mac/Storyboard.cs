@@ -17,11 +17,23 @@ namespace AppKit
 		readonly List<NSWindow> windows = new List<NSWindow> ();
 		XElement mainMenu;
 
-		public Storyboard (string path, Assembly program)
+		Storyboard (string path, Assembly program)
 		{
 			document = XDocument.Load (path);
 			this.program = program;
 		}
+
+		/// <summary>
+		/// The main storyboard (NSMainStoryboardFile) beside the executable.
+		/// </summary>
+		public static Storyboard Load (Assembly program)
+		{
+			var file = NSBundle.MainBundle.InfoDictionary ["NSMainStoryboardFile"] + ".storyboard";
+			return new Storyboard (System.IO.Path.Combine (AppDomain.CurrentDomain.BaseDirectory, file), program);
+		}
+
+		public XElement SceneOf (Type controllerType) =>
+			document.Descendants ().First (e => (string) e.Attribute ("customClass") == controllerType.GetCustomAttribute<RegisterAttribute> ().Name);
 
 		XElement Element (string id) => document.Descendants ().First (e => (string) e.Attribute ("id") == id);
 
