@@ -17,7 +17,7 @@ namespace DorteNo
 
         public override string ToString()
         {
-            return string.Format("{0} 0x{1:X2} {2}", Direction, MessageType, AutoUpdate.ByteArray2String(Body));
+            return string.Format("{0} 0x{1:X2} ({2} bytes)", Direction, MessageType, Body == null ? 0 : Body.Length);
         }
     }
 }

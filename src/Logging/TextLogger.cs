@@ -11,7 +11,7 @@ namespace DorteNo.Logging
     {
         private static readonly object s_FileLock = new object();
 
-        public static string LogFilePath { get; } = Path.Combine(Path.GetTempPath(), "DorteNo.log");
+        private static readonly string s_LogFilePath = Path.Combine(Path.GetTempPath(), "DorteNo.log");
 
         public void Log(LogLevel logLevel, string message)
         {
@@ -27,7 +27,7 @@ namespace DorteNo.Logging
             }
             lock (s_FileLock)
             {
-                File.AppendAllText(LogFilePath, line + Environment.NewLine);
+                File.AppendAllText(s_LogFilePath, line + Environment.NewLine);
             }
         }
     }
