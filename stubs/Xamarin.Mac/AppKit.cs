@@ -14,9 +14,7 @@ namespace AppKit
 {
 	public enum NSWindowButton
 	{
-		CloseButton,
-		MiniaturizeButton,
-		ZoomButton
+		CloseButton
 	}
 
 	public class NSEvent : NSObject
@@ -76,10 +74,7 @@ namespace AppKit
 		{
 		}
 
-		public string Title {
-			get => StringValue;
-			set => StringValue = value;
-		}
+		internal string Title => StringValue;
 	}
 
 	public class NSImageView : NSControl
@@ -129,7 +124,7 @@ namespace AppKit
 			IsSheet = isSheet;
 		}
 
-		public string Title { get; }
+		internal string Title { get; }
 		internal NSViewController ContentViewController { get; }
 		internal bool IsSheet { get; }
 		internal bool IsVisible { get; set; }
@@ -170,15 +165,13 @@ namespace AppKit
 
 	public class NSStoryboardSegue : NSObject
 	{
-		internal NSStoryboardSegue (string identifier, NSObject source, NSObject destination)
+		internal NSStoryboardSegue (string identifier, NSObject destination)
 		{
 			Identifier = identifier;
-			SourceController = source;
 			DestinationController = destination;
 		}
 
 		public string Identifier { get; }
-		public NSObject SourceController { get; }
 		public NSObject DestinationController { get; }
 	}
 

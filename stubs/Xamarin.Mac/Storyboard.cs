@@ -113,7 +113,7 @@ namespace AppKit
 		public void PerformSegue (XElement segue, NSViewController source, NSObject sender)
 		{
 			var destination = Create ((string) segue.Attribute ("destination"));
-			source?.PrepareForSegue (new NSStoryboardSegue ((string) segue.Attribute ("identifier"), source, destination), sender);
+			source?.PrepareForSegue (new NSStoryboardSegue ((string) segue.Attribute ("identifier"), destination), sender);
 			Show (destination, null, (string) segue.Attribute ("kind") == "sheet");
 		}
 
