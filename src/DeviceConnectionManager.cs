@@ -171,12 +171,12 @@ namespace DorteNo
                         }
                         try
                         {
+                            // Device-to-server messages queued before this connection existed
+                            // are stale for the new server session and are dropped.
+                            // Server-to-device messages are kept.
+                            ClearToServerMessagesFromQueue();
                             if (_serverConn.OpenSynchronously())
                             {
-                                // Device-to-server messages queued before this connection existed
-                                // are stale for the new server session and are dropped.
-                                // Server-to-device messages are kept.
-                                ClearToServerMessagesFromQueue();
                                 // This runs only after the server accepted the connection, so
                                 // device data starts flowing only when there is a server to
                                 // receive it.

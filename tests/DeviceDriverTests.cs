@@ -9,6 +9,7 @@ using Xunit;
 
 namespace DorteNo.Tests
 {
+    [Collection("HidSharp's DeviceList.Local")]
     public class DeviceDriverTests
     {
         private class TestStream : HidStream
