@@ -44,6 +44,10 @@ namespace DorteNo.Tests
             Assert.Equal(new byte[] { 0x02, 0xF5, 5, 0 }, new ArraySegment<byte>(frame, 0, 4));
             Assert.Equal(0x03, frame[frame.Length - 1]);
             Assert.Equal("F5:hello", Receive(new ServerStreamProcessor(), frame));
+            // A link that dropped partway through a frame leaves nothing behind for the next one.
+            var processor = new ServerStreamProcessor();
+            Assert.Null(Receive(processor, frame.Take(6).ToArray()));
+            Assert.Equal("F5:hello", Receive(processor, frame));
 
             frame[frame.Length - 1] = 0x00;
             Assert.Equal("error:ETX expected", Receive(new ServerStreamProcessor(), frame));
@@ -57,6 +61,9 @@ namespace DorteNo.Tests
             byte[] frame = Send(new DeviceStreamProcessor(), 0x11, "abc");
             Assert.Equal(new byte[] { 0x02, 0x55, 0x11, 3, (byte)'a', (byte)'b', (byte)'c' }, frame);
             Assert.Equal("11:abc", Receive(new DeviceStreamProcessor(), frame));
+            var processor = new DeviceStreamProcessor();
+            Assert.Null(Receive(processor, frame.Take(5).ToArray()));
+            Assert.Equal("11:abc", Receive(processor, frame));
 
             frame[1] = 0x56;
             Assert.Equal("error:Sync chars expected", Receive(new DeviceStreamProcessor(), frame));

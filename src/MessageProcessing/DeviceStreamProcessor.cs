@@ -152,6 +152,9 @@ namespace DorteNo.MessageProcessing
 				{
 					m_ReadingStarted = false;
 					m_Stream = null;
+					m_RxByteCount = 0;
+					m_GotHeader = false;
+					m_MessageLength = 0;
 				}
 
 				if (m_StreamClosed != null)
@@ -171,11 +174,12 @@ namespace DorteNo.MessageProcessing
 			{
 				int len = 0;
 				// After CloseStream has cleared the field, the read still pending is completed
-				// through the stream passed as state.
+				// through the stream passed as state, and what it read is dropped.
 				if (m_Stream == null)
 				{
 					Stream s = (Stream)ar.AsyncState;
-					len = s.EndRead(ar);
+					s.EndRead(ar);
+					return;
 				}
 				else
 				{

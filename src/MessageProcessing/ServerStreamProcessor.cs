@@ -142,6 +142,9 @@ namespace DorteNo.MessageProcessing
 				{
 					m_ReadingStarted = false;
 					m_Stream = null;
+					m_RxByteCount = 0;
+					m_GotHeader = false;
+					m_MessageLength = 0;
 				}
 
 				if (m_StreamClosed != null)
@@ -168,6 +171,8 @@ namespace DorteNo.MessageProcessing
 						// A read that completes after the stream was disposed is dropped quietly.
 						return;
 					}
+					// What a read that completes after CloseStream got is dropped too.
+					return;
                 }
                 else
                 {
