@@ -191,8 +191,6 @@ namespace DorteNo
 			// current.
 			if (currentDevice == null)
 			{
-				// The loop goes on after the first new device, so UsbConnect is also called on
-				// managers already held for devices still in the list.
 				foreach (HidDevice hdev in currList)
 				{
 					lock (devices)
@@ -213,8 +211,13 @@ namespace DorteNo
 					}
 
 					// Called outside the lock so a slow connect does not block the other
-					// device-list handlers.
-					man.UsbConnect ();
+					// device-list handlers. Only the first new device is connected; managers
+					// already held are connected already.
+					if (currentDevice == hdev)
+					{
+						man.UsbConnect ();
+						break;
+					}
 				}
 			}
 		}
@@ -352,9 +355,12 @@ namespace DorteNo
 		{
 			IsNetworkCurrentlyAvailable = isAvailable;
 			// Each device manager is told about the change so it can reconnect or pause.
-			foreach (var man in devices.Values)
+			lock (devices)
 			{
-				man.NetworkAvailabilityChanged (isAvailable);
+				foreach (var man in devices.Values)
+				{
+					man.NetworkAvailabilityChanged (isAvailable);
+				}
 			}
 		}
 		#endregion

@@ -150,9 +150,11 @@ namespace DorteNo.Tests
         public void PluggingAndUnpluggingTheDeviceShowsInTheWindow()
         {
             string home = Path.Combine(deviceDir, "home");
+            string second = Path.Combine(deviceDir, "second");
             Directory.CreateDirectory(home);
+            Directory.CreateDirectory(second);
             string folder = AppDomain.CurrentDomain.BaseDirectory;
-            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"{2}\"", Path.Combine(folder, "HidDeviceStandIn.exe"), deviceDir, Path.Combine(folder, "DorteNo.exe")))
+            var start = new ProcessStartInfo("mono", string.Format("\"{0}\" \"{1}\" \"{2}\" \"{3}\"", Path.Combine(folder, "HidDeviceStandIn.exe"), deviceDir, second, Path.Combine(folder, "DorteNo.exe")))
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -176,6 +178,17 @@ namespace DorteNo.Tests
                     expect("lblAction: Please connect a device.");
                     expect("notification: Connection: " + Settings.DeviceName + " Disconnected.");
                     expect("window miniaturized:");
+
+                    // Two devices at once: the first is synced, the second only once the first
+                    // is unplugged.
+                    File.WriteAllText(Path.Combine(deviceDir, "plugged"), "");
+                    File.WriteAllText(Path.Combine(second, "plugged"), "");
+                    expect("lblAction: Device connected, connecting to server.");
+                    File.Delete(Path.Combine(deviceDir, "plugged"));
+                    expect("notification: Connection: ");
+                    expect("window miniaturized:");
+                    expect("window deminiaturized:");
+                    expect("lblAction: Device connected, connecting to server.");
 
                     program.StandardInput.WriteLine("quit");
                     Assert.True(program.WaitForExit(10000));

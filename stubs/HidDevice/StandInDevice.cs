@@ -1,7 +1,8 @@
-// Stand-in for the USB HID logging device: a HidSharp DeviceList holding one device while
-// DEVICE_DIR/plugged exists. The device speaks the driver's reports: framed control messages on
-// the Control stream, its log (DEVICE_DIR/log.bin) on the Data stream, and what it is sent on the
-// Data stream appended to DEVICE_DIR/received.bin. It prints a line for each message in and out.
+// Stand-in for the USB HID logging device: a HidSharp DeviceList holding a device for each
+// DEVICE_DIR while DEVICE_DIR/plugged exists. The device speaks the driver's reports: framed
+// control messages on the Control stream, its log (DEVICE_DIR/log.bin) on the Data stream, and
+// what it is sent on the Data stream appended to DEVICE_DIR/received.bin. It prints a line for
+// each message in and out.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -14,21 +15,22 @@ namespace HidDeviceStandIn
 {
 	public class StandInDeviceList : DeviceList
 	{
-		readonly string deviceDir;
-		volatile StandInDevice device;
+		readonly string [] deviceDirs;
+		readonly StandInDevice [] devices;
 		Thread watcher;
 
-		StandInDeviceList (string deviceDir)
+		StandInDeviceList (string [] deviceDirs)
 		{
-			this.deviceDir = deviceDir;
+			this.deviceDirs = deviceDirs;
+			devices = new StandInDevice [deviceDirs.Length];
 		}
 
 		/// <summary>
-		/// Puts a new list for this folder in place of HidSharp's DeviceList.Local.
+		/// Puts a new list for these folders, a device each, in place of HidSharp's DeviceList.Local.
 		/// </summary>
-		public static StandInDeviceList Install (string deviceDir)
+		public static StandInDeviceList Install (params string [] deviceDirs)
 		{
-			var list = new StandInDeviceList (deviceDir);
+			var list = new StandInDeviceList (deviceDirs);
 			typeof (DeviceList).GetProperty ("Local").SetValue (null, list);
 			return list;
 		}
@@ -36,35 +38,42 @@ namespace HidDeviceStandIn
 		public override bool AreDriversBeingInstalled => false;
 
 		/// <summary>
-		/// The first call starts watching the folder, as HidSharp's own list starts its platform
-		/// thread on first use; each plug or unplug then raises Changed on that thread.
+		/// The first call starts watching the folders, as HidSharp's own list starts its platform
+		/// thread on first use; each look that finds a plug or unplug then raises Changed once on
+		/// that thread.
 		/// </summary>
 		public override IEnumerable<Device> GetAllDevices ()
 		{
-			lock (deviceDir) {
+			lock (devices) {
 				if (watcher == null) {
 					watcher = new Thread (Watch) { IsBackground = true, Name = "StandInDeviceWatcher" };
 					watcher.Start ();
 				}
+				return devices.Where (d => d != null).ToArray ();
 			}
-			var current = device;
-			return current == null ? new Device [0] : new Device [] { current };
 		}
 
 		void Watch ()
 		{
 			while (true) {
-				bool plugged = File.Exists (Path.Combine (deviceDir, "plugged"));
-				if (plugged != (device != null)) {
-					if (plugged) {
-						device = new StandInDevice (deviceDir);
-					} else {
-						device.Unplug ();
-						device = null;
+				bool changed = false;
+				lock (devices) {
+					for (int i = 0; i < deviceDirs.Length; i++) {
+						bool plugged = File.Exists (Path.Combine (deviceDirs [i], "plugged"));
+						if (plugged != (devices [i] != null)) {
+							if (plugged) {
+								devices [i] = new StandInDevice (deviceDirs [i]);
+							} else {
+								devices [i].Unplug ();
+								devices [i] = null;
+							}
+							Console.WriteLine ("device: {0}", plugged ? "plugged in" : "unplugged");
+							changed = true;
+						}
 					}
-					Console.WriteLine ("device: {0}", plugged ? "plugged in" : "unplugged");
-					RaiseChanged ();
 				}
+				if (changed)
+					RaiseChanged ();
 				Thread.Sleep (500);
 			}
 		}
