@@ -590,12 +590,13 @@ namespace DorteNo
 
         private void StopDeviceReaders()
         {
-            if (_DeviceReadThread != null)
+            // Taken and cleared in one step, as the pump and an unplug can both get here at once.
+            Thread readThread = Interlocked.Exchange(ref _DeviceReadThread, null);
+            if (readThread != null)
             {
                 // Thread.Abort stops the reader even while it is blocked in Read. ReadDeviceStream
                 // rethrows ThreadAbortException so the abort is not logged as an error.
-                _DeviceReadThread.Abort();
-                _DeviceReadThread = null;
+                readThread.Abort();
             }
         }
 
