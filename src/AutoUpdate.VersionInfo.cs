@@ -5,8 +5,7 @@ namespace DorteNo
     public partial class AutoUpdate
     {
         /// <summary>
-        /// A three-part version compared through a packed int: 1.2.3 packs to
-        /// (1&lt;&lt;16)+(2&lt;&lt;8)+3 = 66051.
+        /// A three-part version compared part by part: major, then minor, then build.
         /// </summary>
         public class VersionInfo
         {
@@ -58,12 +57,12 @@ namespace DorteNo
             }
 
             /// <summary>
-            /// Two versions are equal when their packed values match; Equals and the comparison
-            /// operators all use GetHashCode.
+            /// Two versions are equal when each part matches; Equals and the comparison operators
+            /// all use Compare.
             /// </summary>
             public override bool Equals(object obj)
             {
-                if (obj is VersionInfo && obj.GetHashCode() == GetHashCode())
+                if (obj is VersionInfo && Compare(this, (VersionInfo)obj) == 0)
                 {
                     return true;
                 }
@@ -73,6 +72,19 @@ namespace DorteNo
             public override int GetHashCode()
             {
                 return (Major << 16) + (Minor << 8) + Build;
+            }
+
+            private static int Compare(VersionInfo v1, VersionInfo v2)
+            {
+                if (v1.Major != v2.Major)
+                {
+                    return v1.Major.CompareTo(v2.Major);
+                }
+                if (v1.Minor != v2.Minor)
+                {
+                    return v1.Minor.CompareTo(v2.Minor);
+                }
+                return v1.Build.CompareTo(v2.Build);
             }
 
             public override string ToString()
@@ -90,7 +102,7 @@ namespace DorteNo
                 {
                     return false;
                 }
-                return v1.GetHashCode() > v2.GetHashCode();
+                return Compare(v1, v2) > 0;
             }
 
             public static bool operator <(VersionInfo v1, VersionInfo v2)
@@ -99,7 +111,7 @@ namespace DorteNo
                 {
                     return false;
                 }
-                return v1.GetHashCode() < v2.GetHashCode();
+                return Compare(v1, v2) < 0;
             }
 
             public static bool operator >=(VersionInfo v1, VersionInfo v2)
@@ -108,7 +120,7 @@ namespace DorteNo
                 {
                     return false;
                 }
-                return v1.GetHashCode() >= v2.GetHashCode();
+                return Compare(v1, v2) >= 0;
             }
 
             public static bool operator <=(VersionInfo v1, VersionInfo v2)
@@ -117,7 +129,7 @@ namespace DorteNo
                 {
                     return false;
                 }
-                return v1.GetHashCode() <= v2.GetHashCode();
+                return Compare(v1, v2) <= 0;
             }
         }
     }

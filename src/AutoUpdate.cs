@@ -176,6 +176,10 @@ namespace DorteNo
             {
                 Log("Error processing update info result.\r\nERROR:" + ex.ToString());
             }
+            finally
+            {
+                ((WebClient)sender).Dispose();
+            }
         }
 
         /// <summary>

@@ -25,8 +25,10 @@ namespace DorteNo.Utils
                 RedirectStandardOutput = true
             };
 
-            var proc = Process.Start(procStartInfo);
-            proc.WaitForExit();
+            using (var proc = Process.Start(procStartInfo))
+            {
+                proc.WaitForExit();
+            }
         }
     }
 }
