@@ -132,7 +132,6 @@ namespace DorteNo
         {
             try
             {
-                var webClient = (WebClient)sender;
                 if (e.Error != null || e.Cancelled)
                 {
                     if (e.Cancelled)

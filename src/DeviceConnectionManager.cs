@@ -277,7 +277,7 @@ namespace DorteNo
                                 {
                                     case MessageDetail.MessageDirection.ToServer:
                                         _iDeviceMessageCount++;
-                                        if (msg.MessageType == (byte)0x11)
+                                        if (msg.MessageType == 0x11)
                                         {
                                             GetVersionInformation(msg);
                                         }
@@ -296,7 +296,7 @@ namespace DorteNo
                                             }
                                         }
                                         _serverConn.SendMessage(msg.MessageType, msg.Body);
-                                        if (msg.MessageType == (byte)0x13)
+                                        if (msg.MessageType == 0x13)
                                         {
                                             // The firmware wait reuses the transfer tracker as a
                                             // countdown: ExpectedSize is the wait in seconds (10)
@@ -646,7 +646,7 @@ namespace DorteNo
         {
             // The high nibble 0xF marks sync messages handled by this app. All other types pass
             // straight through to the device.
-            if ((messageType & (byte)0xF0) == (byte)0xF0)
+            if ((messageType & 0xF0) == 0xF0)
             {
                 try
                 {

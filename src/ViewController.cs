@@ -285,10 +285,9 @@ namespace DorteNo
 		{
 			if (NetworkInterface.GetIsNetworkAvailable ())
 			{
-				DateTime limit = AutoUpdate.LastCheckedForUpdate;
 				// Checks only when at least 90% of the interval (about 10.8 h) has passed since
 				// the last check, so timer drift does not make it skip a whole cycle.
-				if ((DateTime.Now - limit).TotalMilliseconds >= (autoUpdateTimerInterval * .90))
+				if ((DateTime.Now - AutoUpdate.LastCheckedForUpdate).TotalMilliseconds >= (autoUpdateTimerInterval * .90))
 				{
 					PerformAutoUpdateCheck ();
 				}

@@ -126,7 +126,6 @@ namespace DorteNo.MessageProcessing
 
                         if (messageHeader[0] == DeviceStreamProcessor.MESSAGE_SYNC_CHAR1 && messageHeader[1] == DeviceStreamProcessor.MESSAGE_SYNC_CHAR2)
                         {
-                            byte messageType = messageHeader[2];
                             byte messageBodyLength = messageHeader[3];
 
                             // The body length is a single byte, so a device frame carries at most

@@ -164,7 +164,7 @@ namespace DorteNo.MessageProcessing
 					try
 					{
 						Stream s = (Stream)ar.AsyncState;
-						len = s.EndRead(ar);
+						s.EndRead(ar);
 					}
 					catch (ObjectDisposedException)
 					{
