@@ -90,7 +90,7 @@ namespace DorteNo
             var updateInfo = ReadDownloadFileInfo();
             if (updateInfo == null)
             {
-                if (forceCheck || (DateTime.Now - LastCheckedForUpdate).TotalDays >= 5.0)
+                if (forceCheck || (DateTime.Now - LastCheckedForUpdate).TotalDays >= UPDATE_CHECK_DAYS)
                 {
                     StartWebVersionCheck();
                 }
@@ -101,7 +101,7 @@ namespace DorteNo
             }
             else if (updateInfo.Version > CurrentVersion)
             {
-                if ((DateTime.Now - updateInfo.FileDate).TotalDays >= 4.0)
+                if ((DateTime.Now - updateInfo.FileDate).TotalDays >= UPDATE_FILE_EXPIRY_DAYS)
                 {
                     StartWebVersionCheck();
                 }

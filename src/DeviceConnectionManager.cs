@@ -403,16 +403,16 @@ namespace DorteNo
 
             // Example: a 3-byte body produces 02 55 type 03 b0 b1 b2, 7 bytes in all.
             byte messageBodySize = Convert.ToByte(messageBody.Length);
-            byte[] message = new byte[4 + messageBodySize];
-            message[0] = 0x02;          //STX
-            message[1] = 0x55;          //SOUH
+            byte[] message = new byte[DeviceStreamProcessor.MESSAGE_HEADERLENGTH + messageBodySize];
+            message[0] = DeviceStreamProcessor.MESSAGE_SYNC_CHAR1;
+            message[1] = DeviceStreamProcessor.MESSAGE_SYNC_CHAR2;
             message[2] = messageType;   //Message Type
             message[3] = messageBodySize;
 
             //See if there is a body
             if (messageBodySize > 0)
             {
-                Array.Copy(messageBody, 0, message, 4, messageBodySize);
+                Array.Copy(messageBody, 0, message, DeviceStreamProcessor.MESSAGE_HEADERLENGTH, messageBodySize);
             }
 
             return message;
