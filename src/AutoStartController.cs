@@ -9,16 +9,8 @@ namespace DorteNo
     public class AutoStartController : NSViewController
     {
         public EventHandler DialogAccepted;
-        /// <summary>
-        /// Forwards to Presentor1; both names read and write one value.
-        /// </summary>
-        public NSViewController Presentor
-        {
-            get => Presentor1;
-            set => Presentor1 = value;
-        }
 
-        public NSViewController Presentor1 { get; set; }
+        public NSViewController Presentor { get; set; }
 
         [Outlet]
         private NSButton btnProceed { get; set; }
