@@ -134,7 +134,7 @@ namespace DorteNo
                 {
                     //Wait to be closed.
                     case DeviceConnectionStateEnum.Disconnected:
-                        // The only set of this handle in the shown code. Nothing here waits on it.
+                        // The only set of this handle. Nothing waits on it.
                         _DisconnectEventWaitHandle.Set();   //Tell main thread we are disconnected.
                         _state = DeviceConnectionStateEnum.WaitingForHIDDevice;      //Go to the connecting state.
                         continue;
@@ -554,7 +554,7 @@ namespace DorteNo
         }
         #endregion
 
-        #region Declearations - Objects
+        #region Declarations - Objects
         /// <summary>
         /// VersionDataMessage is filled in place by GetVersionInformation. The reference itself
         /// never changes.
@@ -583,7 +583,7 @@ namespace DorteNo
             {
                 _DeviceReadThread = new Thread(ReadDeviceStream);
                 _DeviceReadThread.IsBackground = true;
-                _DeviceReadThread.Name = "DevoceConnManagerDeviceReadThread";
+                _DeviceReadThread.Name = "DeviceConnManagerDeviceReadThread";
                 _DeviceReadThread.Start();
             }
         }

@@ -151,7 +151,6 @@ namespace DorteNo
 			_ConnectionWaitEvent.Reset ();
 			BeginConnection ();
 
-			// 2,000,000 ms is about 33 minutes.
 			if (!_ConnectionWaitEvent.WaitOne (2000000)) //Wait about 33 minutes
 			{
 				Close ();
