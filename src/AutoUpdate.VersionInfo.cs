@@ -26,10 +26,10 @@ namespace DorteNo
             {
                 if (!string.IsNullOrEmpty(version))
                 {
-                    var array = version.Split(new char[1] { '.' });
+                    var array = version.Split('.');
                     Major = GetIntOrZero(array[0]);
-                    Minor = ((array.Length > 1) ? GetIntOrZero(array[1]) : 0);
-                    Build = ((array.Length > 2) ? GetIntOrZero(array[2]) : 0);
+                    Minor = array.Length > 1 ? GetIntOrZero(array[1]) : 0;
+                    Build = array.Length > 2 ? GetIntOrZero(array[2]) : 0;
                 }
             }
 
